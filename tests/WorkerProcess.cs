@@ -53,8 +53,13 @@ namespace in_ad_sync_worker.Tests
             return Output.Contains(text);
         }
 
+        // The exit code of a program that ends by itself within 60 s.
         public int ExitCode()
         {
+            if (!_process.WaitForExit(60000))
+            {
+                throw new TimeoutException("still running\n" + Output);
+            }
             _process.WaitForExit();
             return _process.ExitCode;
         }
