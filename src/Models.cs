@@ -7,6 +7,7 @@ namespace in_ad_sync_worker
     {
         public string config { get; set; }
         public string apiurl { get; set; }
+        public string key { get; set; }
         public string Domain { get; set; }
         public string Username { get; set; }
         public string Password { get; set; }

@@ -46,6 +46,7 @@ namespace in_ad_sync_worker
         public Worker(ILogger<Worker> logger, IOptions<Syvidex_Config> mq)
         {
             _logger = logger;
+            key = mq.Value.key ?? key;
             Syvidex_Config mqConfig;
             if (!String.IsNullOrEmpty(mq.Value.config))
             {
@@ -146,7 +147,7 @@ namespace in_ad_sync_worker
                         }
                         catch (Exception ex)
                         {
-                            _logger.LogError("Init AD Sync Service Error:", ex);
+                            _logger.LogError(ex, "Init AD Sync Service Error:");
                         }
                     }
                     else
@@ -175,7 +176,7 @@ namespace in_ad_sync_worker
             }
             if (fInitExist)
             {
-                token = strArgs[i];
+                token = i < strArgs.Length ? strArgs[i] : "";
                 var initTask = Init();
                 initTask.Wait();
             }
@@ -205,7 +206,8 @@ namespace in_ad_sync_worker
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "MQConnection Error - retry");
-                    Thread.Sleep(5000);
+                    cancellationToken.WaitHandle.WaitOne(5000);
+                    cancellationToken.ThrowIfCancellationRequested();
                 }
             }
 
@@ -296,7 +298,7 @@ namespace in_ad_sync_worker
                 catch (Exception ex)
                 {
                     _logger.LogError(default, ex, ex.Message);
-
+                    _channel.BasicNack(ea.DeliveryTag, false, false);
                 }
 
                 return;
@@ -488,7 +490,7 @@ namespace in_ad_sync_worker
 
         public static string Encrypt(string str, string key)
         {
-            var aesProvider = new AesCryptoServiceProvider();
+            using var aesProvider = new AesCryptoServiceProvider();
             try
             {
                 aesProvider.Key = Encoding.UTF8.GetBytes(key);
@@ -503,13 +505,13 @@ namespace in_ad_sync_worker
             catch (Exception e)
             {
                 Console.WriteLine(e);
-                return null;
+                throw;
             }
         }
 
         public static string Decrypt(string encodedStr, string key)
         {
-            var aesProvider = new AesCryptoServiceProvider();
+            using var aesProvider = new AesCryptoServiceProvider();
             try
             {
                 aesProvider.Key = Encoding.UTF8.GetBytes(key);
@@ -528,7 +530,7 @@ namespace in_ad_sync_worker
             catch (Exception e)
             {
                 Console.WriteLine(e);
-                return null;
+                throw;
             }
         }
         public static string ToHexString(byte[] str)

@@ -12,6 +12,7 @@ namespace in_ad_sync_worker.Tests
         public static readonly string Folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         public static readonly string AppSettings = Path.Combine(Folder, "Syvidex\\ADSync\\appSettings.json");
         public static readonly string Log = Path.Combine(Folder, "Syvidex\\ADSync\\ad_sync_log.json");
+        public const string SharedKey = "acme-shared-key-for-auth-payload";
 
         private readonly string _appSettings = File.Exists(AppSettings) ? File.ReadAllText(AppSettings) : null;
         private readonly string _log = File.Exists(Log) ? File.ReadAllText(Log) : null;
@@ -19,7 +20,7 @@ namespace in_ad_sync_worker.Tests
 
         public Machine()
         {
-            File.WriteAllText(AppSettings, "{ \"Syvidex_Config\": { \"apiurl\": \"http://localhost:5081/\" } }");
+            File.WriteAllText(AppSettings, "{ \"Syvidex_Config\": { \"apiurl\": \"http://localhost:5081/\", \"key\": \"" + SharedKey + "\" } }");
             Assert.True(_setupApi.WaitFor("Now listening on"), _setupApi.Output);
         }
 

@@ -11,7 +11,6 @@ namespace in_ad_sync_worker.Tests
     [Collection("machine")]
     public sealed class RequestTests : IDisposable
     {
-        private const string SharedKey = "REPLACE_WITH_32_CHAR_SHARED_KEY_";
         private readonly IConnection _company = Connect("/acme");
         private readonly IConnection _answers = Connect("/adsync");
         private readonly IModel _requests;
@@ -63,11 +62,13 @@ namespace in_ad_sync_worker.Tests
             throw new TimeoutException("no answer to " + message + "\n" + _worker.Output);
         }
 
-        private JsonElement Auth(string username, string password, string group)
+        private static string AuthMessage(string username, string password, string group, string key)
         {
             var payload = JsonSerializer.Serialize(new { domain = "example.local", username, password, group });
-            return Ask(JsonSerializer.Serialize(new { type = "auth", payload = Worker.Encrypt(payload, SharedKey) }));
+            return JsonSerializer.Serialize(new { type = "auth", payload = Worker.Encrypt(payload, key) });
         }
+
+        private JsonElement Auth(string username, string password, string group) => Ask(AuthMessage(username, password, group, Machine.SharedKey));
 
         private static JsonElement LastLog(string name) => JsonDocument.Parse(System.IO.File.ReadAllText(Machine.Log)).RootElement.GetProperty(name);
 
@@ -110,9 +111,11 @@ namespace in_ad_sync_worker.Tests
         }
 
         [Fact]
-        public void MessageThatIsNotJsonIsDroppedAndTheNextIsAnswered()
+        public void MessagesThatCannotBeReadAreDroppedAndTheNextIsAnswered()
         {
             _requests.BasicPublish("", "adauth", null, Encoding.UTF8.GetBytes("not json"));
+            // encrypted with the built-in key, which the setting Syvidex_Config:key replaces
+            _requests.BasicPublish("", "adauth", null, Encoding.UTF8.GetBytes(AuthMessage("alice", "Alice#2026", "VPN Users", "REPLACE_WITH_32_CHAR_SHARED_KEY_")));
             Assert.Equal("Staff", Ask("{\"type\":\"syncgrp\",\"payload\":{\"domain\":\"example.local\",\"group\":\"Staff\"}}").GetProperty("group").GetString());
             Assert.Contains("JSON Parse Error: 'not json'", _worker.Output);
             Assert.Equal(0u, _requests.MessageCount("adauth"));

@@ -67,12 +67,15 @@ namespace in_ad_sync_worker.Tests
         [DllImport("libc", SetLastError = true)]
         private static extern int kill(int pid, int sig);
 
+        // Sends what Ctrl+C sends.
+        public void Interrupt() => kill(_process.Id, 2);
+
         // Stops the program as Ctrl+C does.
         public void Dispose()
         {
             if (!_process.HasExited)
             {
-                kill(_process.Id, 2);
+                Interrupt();
                 if (!_process.WaitForExit(20000))
                 {
                     _process.Kill();
