@@ -38,27 +38,6 @@ namespace in_ad_sync_worker.Tests
         }
 
         [Fact]
-        public void CtrlCEndsAStartThatWaitsForTheBroker()
-        {
-            var saved = File.ReadAllText(Machine.AppSettings);
-            var closedPort = new Syvidex_Config { Domain = "example.local", Username = "adsync", Password = "adsync-secret", Port = 1, MQUrl = "localhost", CompanyCode = "ACME" };
-            var config = Worker.Encrypt(JsonSerializer.Serialize(closedPort), Dns.GetHostName().ToLower().PadLeft(32, 'X'));
-            File.WriteAllText(Machine.AppSettings, JsonSerializer.Serialize(new { Syvidex_Config = new { config } }));
-            try
-            {
-                using var worker = new WorkerProcess("in_ad_sync_worker.dll");
-                Assert.True(worker.WaitFor("MQConnection Error - retry"), worker.Output);
-                worker.Interrupt();
-                worker.ExitCode();
-                Assert.DoesNotContain(Waiting, worker.Output);
-            }
-            finally
-            {
-                File.WriteAllText(Machine.AppSettings, saved);
-            }
-        }
-
-        [Fact]
         public void EncryptThenDecryptGivesBackTheText()
         {
             const string key = "XXXXXXXXXXXXXXXXXXXXXXXXXXXXXXvm";

@@ -67,15 +67,12 @@ namespace in_ad_sync_worker.Tests
         [DllImport("libc", SetLastError = true)]
         private static extern int kill(int pid, int sig);
 
-        // Sends what Ctrl+C sends.
-        public void Interrupt() => kill(_process.Id, 2);
-
         // Stops the program as Ctrl+C does.
         public void Dispose()
         {
             if (!_process.HasExited)
             {
-                Interrupt();
+                kill(_process.Id, 2);
                 if (!_process.WaitForExit(20000))
                 {
                     _process.Kill();
