@@ -50,7 +50,7 @@ namespace in_ad_sync_worker
             Syvidex_Config mqConfig;
             if (!String.IsNullOrEmpty(mq.Value.config))
             {
-                mqConfig = JsonSerializer.Deserialize<Syvidex_Config>(Decrypt(mq.Value.config, Dns.GetHostName().ToString().ToLower().PadLeft(32, 'X')));
+                mqConfig = JsonSerializer.Deserialize<Syvidex_Config>(Decrypt(mq.Value.config, Dns.GetHostName().ToLower().PadLeft(32, 'X')));
             }
             else
             {
@@ -125,7 +125,7 @@ namespace in_ad_sync_worker
                             string json = streamReader.ReadToEnd();
                             res res = JsonSerializer.Deserialize<res>(json);
 
-                            string str = Decrypt(res.data.config, Dns.GetHostName().ToString().ToLower().PadLeft(32, 'X'));
+                            string str = Decrypt(res.data.config, Dns.GetHostName().ToLower().PadLeft(32, 'X'));
                             Syvidex_Config mqConfig = JsonSerializer.Deserialize<Syvidex_Config>(str);
                             Domain = mqConfig.Domain;
                             Username = mqConfig.Username;
@@ -495,7 +495,6 @@ namespace in_ad_sync_worker
             {
                 aesProvider.Key = Encoding.UTF8.GetBytes(key);
                 aesProvider.GenerateIV();
-                aesProvider.IV = aesProvider.IV;
                 var buffer = Encoding.UTF8.GetBytes(str);
                 var bytes = aesProvider.CreateEncryptor().TransformFinalBlock(buffer, 0, buffer.Length);
                 var ivStr = ToHexString(aesProvider.IV);
