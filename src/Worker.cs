@@ -177,8 +177,7 @@ namespace in_ad_sync_worker
             if (fInitExist)
             {
                 token = i < strArgs.Length ? strArgs[i] : "";
-                var initTask = Init();
-                initTask.Wait();
+                Init().Wait();
             }
 
             _connectionFactory = new ConnectionFactory
@@ -259,8 +258,7 @@ namespace in_ad_sync_worker
                                 User = new ADUser() { userid = p.username },
                                 Success = authresult.Success
                             };
-                            var t = WriteLogfile();
-                            t.Wait();
+                            WriteLogfile().Wait();
                             break;
                         case "syncgrp":
                             payload p1 = JsonSerializer.Deserialize<payload>(mqmessage.payload.GetRawText());
@@ -441,8 +439,7 @@ namespace in_ad_sync_worker
                     Group = grp,
                     Domain = srvr
                 };
-                var t = WriteLogfile();
-                t.Wait();
+                WriteLogfile().Wait();
             }
             catch (Exception ex)
             {
@@ -514,17 +511,14 @@ namespace in_ad_sync_worker
             try
             {
                 aesProvider.Key = Encoding.UTF8.GetBytes(key);
-                byte[] encodedBuffer;
 
                 var strArr = encodedStr.Split(':');
 
-                var iv = FromHexString(strArr[0]);
-                aesProvider.IV = iv;
-                encodedBuffer = FromHexString(strArr[1]);
+                aesProvider.IV = FromHexString(strArr[0]);
+                var encodedBuffer = FromHexString(strArr[1]);
 
-                var str = Encoding.UTF8.GetString(aesProvider.CreateDecryptor()
+                return Encoding.UTF8.GetString(aesProvider.CreateDecryptor()
                     .TransformFinalBlock(encodedBuffer, 0, encodedBuffer.Length));
-                return str;
             }
             catch (Exception e)
             {
@@ -532,11 +526,10 @@ namespace in_ad_sync_worker
                 throw;
             }
         }
-        public static string ToHexString(byte[] str)
+        public static string ToHexString(byte[] bytes)
         {
             var sb = new StringBuilder();
 
-            var bytes = str;
             foreach (var t in bytes)
             {
                 sb.Append(t.ToString("X2"));
