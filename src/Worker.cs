@@ -152,7 +152,7 @@ namespace in_ad_sync_worker
                     }
                     else
                     {
-                        System.Console.WriteLine($"HTTP Response was invalid and cannot be deserialised.");
+                        Console.WriteLine("HTTP Response was invalid and cannot be deserialised.");
                     }
                 }
             }
@@ -291,15 +291,13 @@ namespace in_ad_sync_worker
                 }
                 catch (RabbitMQ.Client.Exceptions.AlreadyClosedException)
                 {
-                    _logger.LogInformation($"RabbitMQ is closed!");
+                    _logger.LogInformation("RabbitMQ is closed!");
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(default, ex, ex.Message);
+                    _logger.LogError(ex, ex.Message);
                     _channel.BasicNack(ea.DeliveryTag, false, false);
                 }
-
-                return;
             };
 
             _channel.BasicConsume(QueueName, false, consumer);
@@ -387,7 +385,7 @@ namespace in_ad_sync_worker
             }
             catch (Exception e)
             {
-                _logger.LogError(default, e, e.Message);
+                _logger.LogError(e, e.Message);
                 authresult.Reason = e.Message;
                 return authresult;
             }
@@ -476,7 +474,7 @@ namespace in_ad_sync_worker
                         IgnoreNullValues = true
                     };
 
-                    chnl.BasicPublish("", QueueName, props, System.Text.Encoding.UTF8.GetBytes(JsonSerializer.Serialize(msg, options)));
+                    chnl.BasicPublish("", QueueName, props, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(msg, options)));
                 }
             }
             catch (Exception ex)
